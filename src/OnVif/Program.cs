@@ -1,0 +1,53 @@
+using System;
+using System.Threading;
+
+namespace OnVif
+{
+  internal class Program
+  {
+    static void Main(string[] args)
+    {
+      OnVifAPI anvif2 = new OnVifAPI();
+      CameraSettings settings2 = new CameraSettings() { IPAddress = "192.168.1.10" };
+      anvif2.InitializeCamera(settings2);
+
+      RTSPCamera testCamera;
+
+      testCamera = new RTSPCamera(settings2, GetFilename, FileBreaker, CancellationToken.None);
+
+      testCamera.OnConnect += TestCamera_OnConnect;
+      testCamera.OnDisconnect += TestCamera_OnDisconnect;
+      testCamera.Start(CancellationToken.None, 30);
+
+
+      while (true)
+      {
+      }
+    }
+
+    private static void TestCamera_OnDisconnect(object? sender, EventArgs e)
+    {
+      RTSPCamera ONVIFCamera = (RTSPCamera)sender;
+      ONVIFCamera.Start(CancellationToken.None, 30);
+    }
+
+    private static void TestCamera_OnConnect(object? sender, EventArgs e)
+    {
+      RTSPCamera ONVIFCamera = (RTSPCamera)sender;
+      Console.WriteLine("Camera " + ONVIFCamera.Name + " Connected!");
+    }
+
+    private static string GetFilename()
+    {
+      string filename = @"\NVR\" + DateTimeOffset.Now.ToString("yyyyMMdd") + "\\" + DateTimeOffset.Now.ToString("HHmmss");
+      return filename;
+    }
+
+    private static bool FileBreaker(DateTimeOffset fileCreationTime)
+    {
+      bool newMinute = DateTimeOffset.Now.Minute % 5 == 0;
+      bool oneMinuteSinceStart = (DateTimeOffset.Now - fileCreationTime > TimeSpan.FromMinutes(1));
+      return newMinute && oneMinuteSinceStart;
+    }
+  }
+}
