@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 
 namespace OnVif
@@ -8,7 +9,7 @@ namespace OnVif
     static void Main(string[] args)
     {
       OnVifAPI anvif2 = new OnVifAPI();
-      CameraSettings settings2 = new CameraSettings() { IPAddress = "192.168.1.10" };
+      CameraSettings settings2 = new CameraSettings() { IPAddress = args.Length > 0 ? args[0] : "192.168.1.10" };
       anvif2.InitializeCamera(settings2);
 
       RTSPCamera testCamera;
@@ -39,7 +40,7 @@ namespace OnVif
 
     private static string GetFilename()
     {
-      string filename = @"\NVR\" + DateTimeOffset.Now.ToString("yyyyMMdd") + "\\" + DateTimeOffset.Now.ToString("HHmmss");
+      string filename = Path.Combine(Path.DirectorySeparatorChar + "NVR", DateTimeOffset.Now.ToString("yyyyMMdd"), DateTimeOffset.Now.ToString("HHmmss"));
       return filename;
     }
 

@@ -19,13 +19,15 @@ namespace RtspClientExample
         private string _rawCapture = "";
         private string outputFile = "output";
 
+        public string RtspUrl { get; set; } = "rtsp://192.168.1.10:554/user=admin_password=PASSWORD_channel=1_stream=0.sdp?real_stream";
+
         public RtspClientAPI()
         {
         }
 
         public async Task Start()
         {
-            ConnectionParameters connectionParameters = new ConnectionParameters(new Uri("rtsp://192.168.1.10:554/user=admin_password=PASSWORD_channel=1_stream=0.sdp?real_stream"));
+            ConnectionParameters connectionParameters = new ConnectionParameters(new Uri(RtspUrl));
             _rawCapture = GetNextTempFile();
             _fw = new FileWriter(_rawCapture, false);
             using (RtspClient rtspClient = new RtspClient(connectionParameters))
@@ -108,6 +110,7 @@ namespace RtspClientExample
 
         private void CreateMp4(string h264FilePath, string mp4FilePath)
         {
+            H264ToMp4Converter.ConvertH264ToMp4WithFFmpegCore(h264FilePath, mp4FilePath, true);
         }
     }
 
