@@ -1,4 +1,6 @@
 // Starts the camera stand-in and serves until stopped.
+using System.Runtime.InteropServices;
+
 namespace Camera
 {
     internal class Program
@@ -6,7 +8,8 @@ namespace Camera
         static void Main()
         {
             CameraServer camera = new CameraServer();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => camera.Dispose();
+            using PosixSignalRegistration interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => camera.Dispose());
+            using PosixSignalRegistration terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => camera.Dispose());
             Console.WriteLine($"Camera stand-in: ONVIF on http://127.0.0.1:{CameraServer.HttpPort}/onvif/device_service, RTSP on rtsp://127.0.0.1:{CameraServer.RtspPort}/");
             Thread.Sleep(Timeout.Infinite);
         }
