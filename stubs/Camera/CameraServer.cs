@@ -16,7 +16,6 @@ namespace Camera
         public const int HttpPort = 8899;
         public const int RtspPort = 8554;
         private const string Sdp = "v=0\r\no=- 0 0 IN IP4 127.0.0.1\r\ns=Camera\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=video 0 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=fmtp:96 packetization-mode=1\r\na=control:track1\r\n";
-        private static readonly XNamespace Tt = "http://www.onvif.org/ver10/schema";
         private readonly HttpListener _http = new HttpListener();
         private readonly TcpListener _rtsp = new TcpListener(IPAddress.Loopback, RtspPort);
         private readonly List<Process> _streams = new List<Process>();

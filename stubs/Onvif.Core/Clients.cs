@@ -26,6 +26,7 @@ namespace Onvif.Core.Client
         public static readonly XNamespace Soap = "http://www.w3.org/2003/05/soap-envelope";
         public static readonly XNamespace Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
         public static readonly XNamespace Wsu = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
+        public static readonly XNamespace Tt = "http://www.onvif.org/ver10/schema";
         private static readonly HttpClient Http = new HttpClient();
 
         public static string PasswordDigest(byte[] nonce, string created, string password)
@@ -69,7 +70,6 @@ namespace Onvif.Core.Client.Device
     public class DeviceClient(Uri uri, string username, string password) : SoapClient(uri, username, password)
     {
         public static readonly XNamespace Tds = "http://www.onvif.org/ver10/device/wsdl";
-        private static readonly XNamespace Tt = VideoEncoderConfiguration.Tt;
 
         public Task SetSystemDateAndTimeAsync(SetDateTimeType dateTimeType, bool daylightSavings, TimeZone timeZone, DateTime utcDateTime)
         {
@@ -96,7 +96,6 @@ namespace Onvif.Core.Client.Media
     public class MediaClient(Uri uri, string username, string password) : SoapClient(uri, username, password)
     {
         public static readonly XNamespace Trt = "http://www.onvif.org/ver10/media/wsdl";
-        private static readonly XNamespace Tt = VideoEncoderConfiguration.Tt;
 
         public async Task<GetProfilesResponse> GetProfilesAsync()
         {

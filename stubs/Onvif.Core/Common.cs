@@ -1,6 +1,7 @@
 // Stand-in for the data types of the Onvif.Core package (not served here): only the members that
 // src/OnVif/EntityHelper.cs uses, read from and written to ONVIF's XML (namespace tt).
 using System.Xml.Linq;
+using static Onvif.Core.Client.SoapClient;
 
 namespace Onvif.Core.Client.Common
 {
@@ -71,8 +72,6 @@ namespace Onvif.Core.Client.Common
 
     public class VideoEncoderConfiguration
     {
-        internal static readonly XNamespace Tt = "http://www.onvif.org/ver10/schema";
-
         // the camera's own XML, so that a write sends back the elements this class does not hold
         private XElement _xml;
 
