@@ -37,12 +37,7 @@ namespace Tests
 
             Assert.Equal("rtsp://127.0.0.1:8554/stream", onVif.RTSPUri);
             Assert.Equal("http://127.0.0.1:8899/snapshot.jpg", onVif.SnapshotUri.Uri);
-            Onvif.Core.Client.Common.VideoEncoderConfiguration held = null;
-            for (int i = 0; i < 50 && held?.Resolution.Width != 352; i++)
-            {
-                await Task.Delay(100);
-                held = await onVif.MediaClient.GetVideoEncoderConfigurationAsync(onVif.Profile.VideoEncoderConfiguration.token);
-            }
+            var held = await onVif.MediaClient.GetVideoEncoderConfigurationAsync(onVif.Profile.VideoEncoderConfiguration.token);
             Assert.Equal([352, 288, 15, 800, 2, 30, 3], new[] { held.Resolution.Width, held.Resolution.Height, held.RateControl.FrameRateLimit, held.RateControl.BitrateLimit, held.RateControl.EncodingInterval, held.H264.GovLength, (int)held.Quality });
         }
 
@@ -62,6 +57,18 @@ namespace Tests
             Assert.Contains("Error initializing camera with IP 127.0.0.1", log.ToString());
             Assert.Contains("\"Password\":\"***\"", log.ToString());
             Assert.DoesNotContain("wrong", log.ToString());
+        }
+
+        [Theory]
+        [InlineData(0, "EST")]
+        [InlineData(704, "")]
+        public void Start_WhenTheCameraRejectsASetting_RaisesOnDisconnect(int width, string timezone)
+        {
+            RTSPCamera camera = new RTSPCamera(new CameraSettings { IPAddress = "127.0.0.1", Width = width, Timezone = timezone }, () => "", created => false, CancellationToken.None);
+            ManualResetEventSlim disconnected = new ManualResetEventSlim();
+            camera.OnDisconnect += (s, e) => disconnected.Set();
+            camera.Start(CancellationToken.None, 0);
+            Assert.True(disconnected.Wait(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
@@ -135,7 +142,6 @@ namespace Tests
         {
             OnVifAPI onVif = new OnVifAPI();
             onVif.InitializeCamera(new CameraSettings { IPAddress = "127.0.0.1", FPS = 50 });
-            await Task.Delay(500);
             Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
 
             _ = new RtspClientAPI { RtspUrl = onVif.RTSPUri }.Start();

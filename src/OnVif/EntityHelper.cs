@@ -273,11 +273,11 @@ namespace OnVif
         WaitForCameraReset(resetDelay);
         Logger.WriteLine("Starting camera " + Name);
         OnVif.InitializeCamera(Settings);
-        _rtspConnectionString = OnVif.RTSPUri;
-        _connectionParameters = new ConnectionParameters(new Uri(_rtspConnectionString));
 
         try
         {
+          _rtspConnectionString = OnVif.RTSPUri;
+          _connectionParameters = new ConnectionParameters(new Uri(_rtspConnectionString));
           _rawCaptureFilename = GetNextFilename();
           _fw = new FileWriter(_rawCaptureFilename, false);
         }
@@ -402,8 +402,8 @@ namespace OnVif
         GetClients(configSettings);
         GetProfile();
         GetSnapshotUri();
-        GetSetVideoEncoderConfiguration(configSettings, Profile);
-        SetSystemDateAndTime(configSettings, Profile);
+        GetSetVideoEncoderConfiguration(configSettings, Profile).Wait();
+        SetSystemDateAndTime(configSettings, Profile).Wait();
         GetStreamUri();
       }
       catch (Exception e)
@@ -468,7 +468,7 @@ namespace OnVif
       }
     }
 
-    private async void SetSystemDateAndTime(CameraSettings configSettings, Profile profile)
+    private async Task SetSystemDateAndTime(CameraSettings configSettings, Profile profile)
     {
       var device_time = new Onvif.Core.Client.Common.DateTime
       {
@@ -504,6 +504,7 @@ namespace OnVif
           {
             var url = SnapshotUri.Uri;
             HttpWebRequest snapshotRequest = (HttpWebRequest)WebRequest.Create(url);
+            snapshotRequest.Credentials = Credentials;
             snapshotRequest.KeepAlive = false;
             snapshotRequest.ProtocolVersion = HttpVersion.Version10;
             using (Stream snapshotStream = snapshotRequest.GetResponse().GetResponseStream())
@@ -524,7 +525,7 @@ namespace OnVif
 
       return Task.CompletedTask;
     }
-    private async void GetSetVideoEncoderConfiguration(CameraSettings configSettings, Profile profile)
+    private async Task GetSetVideoEncoderConfiguration(CameraSettings configSettings, Profile profile)
     {
       //Get Configurations
       VideoEncoderConfiguration = await MediaClient.GetVideoEncoderConfigurationAsync(profile.VideoEncoderConfiguration.token);

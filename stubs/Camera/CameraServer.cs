@@ -27,6 +27,7 @@ namespace Camera
         {
             _encoder.Attribute("xmlns").Remove();
             _http.Prefixes.Add($"http://127.0.0.1:{HttpPort}/");
+            _http.AuthenticationSchemeSelectorDelegate = request => request.HttpMethod == "GET" ? AuthenticationSchemes.Basic : AuthenticationSchemes.Anonymous;
             _http.Start();
             _rtsp.Start();
             _ = ServeHttpAsync();
@@ -59,7 +60,11 @@ namespace Camera
             {
                 HttpListenerContext context = await _http.GetContextAsync();
                 MemoryStream answer = new MemoryStream();
-                if (context.Request.HttpMethod == "GET")
+                if (context.Request.HttpMethod == "GET" && context.User?.Identity is not HttpListenerBasicIdentity { Name: "admin", Password: "admin" })
+                {
+                    context.Response.StatusCode = 401;
+                }
+                else if (context.Request.HttpMethod == "GET")
                 {
                     Console.WriteLine("GET " + context.Request.Url.AbsolutePath);
                     using Process ffmpeg = Ffmpeg($"-f lavfi -i testsrc=size={Setting("Width")}x{Setting("Height")} -frames:v 1 -f mjpeg -");
@@ -108,10 +113,10 @@ namespace Camera
                 case "GetVideoEncoderConfiguration":
                     response.Add(new XElement(_encoder) { Name = Trt + "Configuration" });
                     break;
-                case "SetVideoEncoderConfiguration":
+                case "SetVideoEncoderConfiguration" when (int)action.Descendants(Tt + "Width").First() > 0:
                     _encoder = action.Element(Trt + "Configuration");
                     break;
-                case "SetSystemDateAndTime":
+                case "SetSystemDateAndTime" when (string)action.Descendants(Tt + "TZ").First() != "":
                     break;
                 default:
                     throw new NotSupportedException(action.Name.LocalName + " is not supported");
