@@ -91,7 +91,8 @@ namespace OnVif
         {
           chunkSize = reader.ReadInt32();
         }
-        return reader.ReadBytes(chunkSize);
+        byte[] chunk = reader.ReadBytes(chunkSize);
+        return _fileIncludesChunkSize && chunk.Length < chunkSize ? null : chunk;
       }
       catch (EndOfStreamException)
       {
@@ -474,15 +475,15 @@ namespace OnVif
       {
         Date = new Date
         {
-          Day = DateTimeOffset.Now.Day,
-          Month = DateTimeOffset.Now.Month,
-          Year = DateTimeOffset.Now.Year
+          Day = DateTimeOffset.UtcNow.Day,
+          Month = DateTimeOffset.UtcNow.Month,
+          Year = DateTimeOffset.UtcNow.Year
         },
         Time = new Time
         {
-          Hour = DateTimeOffset.Now.Hour,
-          Minute = DateTimeOffset.Now.Minute,
-          Second = DateTimeOffset.Now.Second
+          Hour = DateTimeOffset.UtcNow.Hour,
+          Minute = DateTimeOffset.UtcNow.Minute,
+          Second = DateTimeOffset.UtcNow.Second
         }
       };
 

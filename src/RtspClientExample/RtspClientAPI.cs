@@ -43,10 +43,12 @@ namespace RtspClientExample
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error: " + ex.Message);
+                    throw;
                 }
                 finally
                 {
                     rtspClient.Dispose();
+                    _fw.Close();
                     Console.WriteLine("Disconnected.");
                 }
             }
