@@ -8,13 +8,13 @@ namespace OnVif
   {
     static void Main(string[] args)
     {
-      OnVifAPI anvif2 = new OnVifAPI();
-      CameraSettings settings2 = new CameraSettings() { IPAddress = args.Length > 0 ? args[0] : "192.168.1.10" };
-      anvif2.InitializeCamera(settings2);
+      OnVifAPI onVif = new OnVifAPI();
+      CameraSettings settings = new CameraSettings() { IPAddress = args.Length > 0 ? args[0] : "192.168.1.10" };
+      onVif.InitializeCamera(settings);
 
       RTSPCamera testCamera;
 
-      testCamera = new RTSPCamera(settings2, GetFilename, FileBreaker, CancellationToken.None);
+      testCamera = new RTSPCamera(settings, GetFilename, FileBreaker, CancellationToken.None);
 
       testCamera.OnConnect += TestCamera_OnConnect;
       testCamera.OnDisconnect += TestCamera_OnDisconnect;
@@ -28,14 +28,14 @@ namespace OnVif
 
     private static void TestCamera_OnDisconnect(object? sender, EventArgs e)
     {
-      RTSPCamera ONVIFCamera = (RTSPCamera)sender;
-      ONVIFCamera.Start(CancellationToken.None, 30);
+      RTSPCamera camera = (RTSPCamera)sender;
+      camera.Start(CancellationToken.None, 30);
     }
 
     private static void TestCamera_OnConnect(object? sender, EventArgs e)
     {
-      RTSPCamera ONVIFCamera = (RTSPCamera)sender;
-      Console.WriteLine("Camera " + ONVIFCamera.Name + " Connected!");
+      RTSPCamera camera = (RTSPCamera)sender;
+      Console.WriteLine("Camera " + camera.Name + " Connected!");
     }
 
     private static string GetFilename()
@@ -46,9 +46,9 @@ namespace OnVif
 
     private static bool FileBreaker(DateTimeOffset fileCreationTime)
     {
-      bool newMinute = DateTimeOffset.Now.Minute % 5 == 0;
+      bool fiveMinuteMark = DateTimeOffset.Now.Minute % 5 == 0;
       bool oneMinuteSinceStart = (DateTimeOffset.Now - fileCreationTime > TimeSpan.FromMinutes(1));
-      return newMinute && oneMinuteSinceStart;
+      return fiveMinuteMark && oneMinuteSinceStart;
     }
   }
 }
