@@ -171,7 +171,7 @@ namespace OnVif
   }
   public class PingHelper
   {
-    public void PingUntilSuccessfulAsync(string ipAddress, CancellationToken cancellationToken)
+    public void PingUntilSuccessful(string ipAddress, CancellationToken cancellationToken)
     {
       using (var pingSender = new Ping())
       {
@@ -270,7 +270,7 @@ namespace OnVif
       Task.Factory.StartNew(() =>
       {
 
-        new PingHelper().PingUntilSuccessfulAsync(Settings.IPAddress, _cancellationToken);
+        new PingHelper().PingUntilSuccessful(Settings.IPAddress, _cancellationToken);
         WaitForCameraReset(resetDelay);
         Logger.WriteLine("Starting camera " + Name);
         OnVif.InitializeCamera(Settings);
