@@ -326,7 +326,7 @@ namespace OnVif
       Logger.WriteLine("Waiting for camera " + Name + " to reset...");
       while ((DateTimeOffset.Now - _disconnectTime) < TimeSpan.FromSeconds(resetDelay))
       {
-        System.Threading.Thread.Sleep(1000);
+        Thread.Sleep(1000);
       }
     }
 
@@ -378,9 +378,7 @@ namespace OnVif
         Directory.CreateDirectory(subPath);
       }
 
-      string path = $"{recordPath}_{Name}.h264";
-
-      return path;
+      return $"{recordPath}_{Name}.h264";
     }
   }
   public class OnVifAPI
@@ -462,7 +460,7 @@ namespace OnVif
 
       Credentials = new NetworkCredential(CameraUser, CameraPass);
 
-      using (var t = OnvifClientFactory.CreateMediaClientAsync(mediaUri.ToString(), CameraUser, CameraPass))
+      using (var t = OnvifClientFactory.CreateMediaClientAsync(mediaUri, CameraUser, CameraPass))
       {
         t.Wait();
         MediaClient = t.Result;

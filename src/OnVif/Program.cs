@@ -40,8 +40,7 @@ namespace OnVif
 
     private static string GetFilename()
     {
-      string filename = Path.Combine(Path.DirectorySeparatorChar + "NVR", DateTimeOffset.Now.ToString("yyyyMMdd"), DateTimeOffset.Now.ToString("HHmmss"));
-      return filename;
+      return Path.Combine(Path.DirectorySeparatorChar + "NVR", DateTimeOffset.Now.ToString("yyyyMMdd"), DateTimeOffset.Now.ToString("HHmmss"));
     }
 
     private static bool FileBreaker(DateTimeOffset fileCreationTime)

@@ -97,16 +97,14 @@ namespace RtspClientExample
         }
         private string GetNextTempFile()
         {
-            string tempFolder = System.IO.Path.GetTempPath() + "NVR";
+            string tempFolder = Path.GetTempPath() + "NVR";
 
             if (!Directory.Exists(tempFolder))
             {
                 Directory.CreateDirectory(tempFolder);
             }
 
-            string path = $"{tempFolder}\\capture_{Guid.NewGuid()}.raw";
-
-            return path;
+            return $"{tempFolder}\\capture_{Guid.NewGuid()}.raw";
         }
 
 
