@@ -469,7 +469,7 @@ namespace OnVif
 
     private async Task SetSystemDateAndTime(CameraSettings configSettings, Profile profile)
     {
-      var device_time = new Onvif.Core.Client.Common.DateTime
+      var deviceTime = new Onvif.Core.Client.Common.DateTime
       {
         Date = new Date
         {
@@ -490,7 +490,7 @@ namespace OnVif
         TZ = configSettings.Timezone
       };
 
-      await DeviceClient.SetSystemDateAndTimeAsync(SetDateTimeType.Manual, true, timeZone, device_time);
+      await DeviceClient.SetSystemDateAndTimeAsync(SetDateTimeType.Manual, true, timeZone, deviceTime);
     }
 
     public Task TakeSnapshot(string filePath)

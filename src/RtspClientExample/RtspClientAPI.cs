@@ -17,7 +17,7 @@ namespace RtspClientExample
         private bool _initialIFrame = false;
         private FileWriter _fw;
         private string _rawCapture = "";
-        private string outputFile = "output";
+        private string _outputFilePrefix = "output";
 
         public string RtspUrl { get; set; } = "rtsp://192.168.1.10:554/user=admin_password=PASSWORD_channel=1_stream=0.sdp?real_stream";
 
@@ -56,7 +56,7 @@ namespace RtspClientExample
 
         private void RtspClient_FrameReceived(object sender, RawFrame e)
         {
-            FrameReceivedHandler(e, string.Format("{0}{1}.mp4", outputFile, _fileCount));
+            FrameReceivedHandler(e, string.Format("{0}{1}.mp4", _outputFilePrefix, _fileCount));
         }
 
 
