@@ -469,19 +469,20 @@ namespace OnVif
 
     private async Task SetSystemDateAndTime(CameraSettings configSettings, Profile profile)
     {
+      DateTimeOffset now = DateTimeOffset.UtcNow;
       var deviceTime = new Onvif.Core.Client.Common.DateTime
       {
         Date = new Date
         {
-          Day = DateTimeOffset.UtcNow.Day,
-          Month = DateTimeOffset.UtcNow.Month,
-          Year = DateTimeOffset.UtcNow.Year
+          Day = now.Day,
+          Month = now.Month,
+          Year = now.Year
         },
         Time = new Time
         {
-          Hour = DateTimeOffset.UtcNow.Hour,
-          Minute = DateTimeOffset.UtcNow.Minute,
-          Second = DateTimeOffset.UtcNow.Second
+          Hour = now.Hour,
+          Minute = now.Minute,
+          Second = now.Second
         }
       };
 
