@@ -12,9 +12,7 @@ namespace OnVif
       CameraSettings settings = new CameraSettings() { IPAddress = args.Length > 0 ? args[0] : "192.168.1.10" };
       onVif.InitializeCamera(settings);
 
-      RTSPCamera testCamera;
-
-      testCamera = new RTSPCamera(settings, GetFilename, FileBreaker, CancellationToken.None);
+      RTSPCamera testCamera = new RTSPCamera(settings, GetFilename, FileBreaker, CancellationToken.None);
 
       testCamera.OnConnect += TestCamera_OnConnect;
       testCamera.OnDisconnect += TestCamera_OnDisconnect;
