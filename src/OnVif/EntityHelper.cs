@@ -502,8 +502,7 @@ namespace OnVif
         {
           try
           {
-            var url = SnapshotUri.Uri;
-            HttpWebRequest snapshotRequest = (HttpWebRequest)WebRequest.Create(url);
+            HttpWebRequest snapshotRequest = (HttpWebRequest)WebRequest.Create(SnapshotUri.Uri);
             snapshotRequest.Credentials = Credentials;
             snapshotRequest.KeepAlive = false;
             snapshotRequest.ProtocolVersion = HttpVersion.Version10;
