@@ -127,8 +127,7 @@ namespace OnVif
       FilePath = filePath;
       _storeChunkSize = storeChunkSize;
       fs = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.None);
-      BufferedStream stream = new BufferedStream(fs);
-      writer = new BinaryWriter(stream);
+      writer = new BinaryWriter(new BufferedStream(fs));
       _fileCreationDate = DateTimeOffset.Now;
     }
 
